@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using JetBrains.Annotations;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 namespace ItemManager
 {

@@ -7,7 +7,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using ServerSync;
-using Localization = LocalizationManager.Localization;
 using Localizer = LocalizationManager.Localizer;
 
 namespace RepairCost
