@@ -96,9 +96,10 @@ namespace UnityEngine
             lock (Queued) Queued.Enqueue(action);
         }
 
-        /// <summary>One frame on the main thread: the calls queued from other threads, then one step of each coroutine.</summary>
+        /// <summary>One frame on the main thread: the calls queued from other threads, then one step of each coroutine started before this frame.</summary>
         public static void Run()
         {
+            var routines = Coroutines.ToList();
             while (true)
             {
                 Action action;
@@ -110,7 +111,7 @@ namespace UnityEngine
                 action();
             }
 
-            foreach (var routine in Coroutines.ToList())
+            foreach (var routine in routines)
             {
                 if (!routine.MoveNext()) Coroutines.Remove(routine);
             }
