@@ -68,6 +68,8 @@ public static class World
 
 public static class Program
 {
+    const string Help = "Commands: tooltip, repair, give PREFAB N, key NAME, quit";
+
     public static void Main(string[] args)
     {
         World.Build(Path.GetFullPath(args.Length > 0 ? args[0] : "config"));
@@ -79,7 +81,7 @@ public static class Program
             commands.CompleteAdding();
         }) { IsBackground = true }.Start();
 
-        Console.WriteLine("Commands: tooltip, repair, give PREFAB N, key NAME, quit");
+        Console.WriteLine(Help);
         while (true)
         {
             Frame.Run();
@@ -115,7 +117,7 @@ public static class Program
                     case null:
                         break;
                     default:
-                        Console.WriteLine("Commands: tooltip, repair, give PREFAB N, key NAME, quit");
+                        Console.WriteLine(Help);
                         break;
                 }
             }
