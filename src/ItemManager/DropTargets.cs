@@ -12,7 +12,7 @@ namespace ItemManager
         /// </summary>
         public void Add(string creatureName, float chance, int min = 1, int? max = null, bool levelMultiplier = true)
         {
-            Drops.Add(new ItemManager.DropTarget
+            Drops.Add(new DropTarget
                 { creature = creatureName, chance = chance, min = min, max = max ?? min, levelMultiplier = levelMultiplier });
         }
 

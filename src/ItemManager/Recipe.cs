@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using JetBrains.Annotations;
-using UnityEngine;
 
 namespace ItemManager
 {
@@ -22,13 +21,13 @@ namespace ItemManager
         /// Quality 0 is the default when none is given.
         /// </summary>
         public void Add(string itemName, int amount, int quality = 0) => 
-            Requirements.Add(new ItemManager.Requirement { itemName = itemName, amount = amount, quality = quality});
+            Requirements.Add(new Requirement { itemName = itemName, amount = amount, quality = quality});
         
         /// <summary>
         /// Amount comes from a config entry instead of a fixed number.
         /// </summary>
         public void Add(string itemName, ConfigEntry<int> amountConfig, int quality = 0) =>
-            Requirements.Add(new ItemManager.Requirement { itemName = itemName, amountConfig = amountConfig, quality = quality });
+            Requirements.Add(new Requirement { itemName = itemName, amountConfig = amountConfig, quality = quality });
 
         public readonly List<Requirement> Requirements = new List<Requirement>();
         public bool Free = false;
@@ -37,7 +36,7 @@ namespace ItemManager
     [PublicAPI]
     public class CraftingStationList
     {
-        public void Add(CraftingTable table, int level) => Stations.Add(new ItemManager.CraftingStationConfig { Table = table, level = level });
+        public void Add(CraftingTable table, int level) => Stations.Add(new CraftingStationConfig { Table = table, level = level });
 
         /// <summary>
         /// A string station is stored as CraftingTable.Custom with the name kept in custom.

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using BepInEx.Configuration;
 using JetBrains.Annotations;
 
 namespace ItemManager
