@@ -88,7 +88,7 @@ namespace RepairCost
         private void Awake()
         {
             Localizer.Load();
-            Log = base.Logger;
+            Log = Logger;
             _harmony = new Harmony(ModGuid);
 
             // Binding every entry with save-on-set on would rewrite the file once per entry; it is
@@ -194,7 +194,7 @@ namespace RepairCost
                 _configWatcher.Changed += OnConfigFileChanged;
                 _configWatcher.Created += OnConfigFileChanged;
                 // Rename-over-save editors end with a rename, so it is treated like a change.
-                _configWatcher.Renamed += (_, args) => OnConfigFileChanged(_, args);
+                _configWatcher.Renamed += OnConfigFileChanged;
                 _configWatcher.Error += (_, args) => Logger.LogWarning($"Configuration watcher failed: {args.GetException()}");
 
                 // Set before events are enabled so the first change is not dropped.
